@@ -145,13 +145,18 @@ public class ModuleTests
         Assert.Equal(0, loose.findFxGroup("decouple").bursts);
     }
 
+    static Part JettisonHalf(bool jettisoned, out Part[] parts)
+    {
+        Part half = Half(new Part("Base"), "fairing1");
+        half.AddModule(new ModuleRFAFairingJettison { jettisoned = jettisoned });
+        parts = Started(half.parent);
+        return half;
+    }
+
     [Fact]
     public void Jettison_DecoupledElsewhere_KickedOnSecondDetachedStep()
     {
-        Part basePart = new Part("Base");
-        Part half = Half(basePart, "fairing1");
-        half.AddModule(new ModuleRFAFairingJettison());
-        Part[] parts = Started(basePart);
+        Part half = JettisonHalf(false, out Part[] parts);
         half.decouple(0f);
         Step(1, parts);
         AssertPush(half, 0f, 0f);
@@ -162,10 +167,8 @@ public class ModuleTests
     [Fact]
     public void Jettison_AttachedStepResetsCount_AndJettisonedAtStartGetsNoKick()
     {
-        Part basePart = new Part("Base");
-        Part half = Half(basePart, "fairing1");
-        half.AddModule(new ModuleRFAFairingJettison());
-        Part[] parts = Started(basePart);
+        Part half = JettisonHalf(false, out Part[] parts);
+        Part basePart = half.parent;
         half.parent = null;
         Step(1, parts);
         half.parent = basePart;
@@ -176,9 +179,7 @@ public class ModuleTests
         Step(1, parts);
         AssertPush(half, 0.3f, 0.105f);
 
-        Part done = Half(new Part("Base"), "fairing1");
-        done.AddModule(new ModuleRFAFairingJettison { jettisoned = true });
-        Part[] doneParts = Started(done.parent);
+        Part done = JettisonHalf(true, out Part[] doneParts);
         done.decouple(0f);
         Step(3, doneParts);
         AssertPush(done, 0f, 0f);
