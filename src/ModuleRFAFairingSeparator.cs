@@ -71,8 +71,8 @@ namespace RFAOne
             Vector3 outward = Vector3.ProjectOnPlane(b.center - part.transform.position, up);
             if (outward.sqrMagnitude < 1e-6f) outward = part.transform.right;
             outward.Normalize();
-            Vector3 grow = new Vector3(Mathf.Abs(up.x), Mathf.Abs(up.y), Mathf.Abs(up.z));
-            float half = Vector3.Dot(b.extents, grow);
+            Vector3 absAxis = new Vector3(Mathf.Abs(up.x), Mathf.Abs(up.y), Mathf.Abs(up.z));
+            float half = Vector3.Dot(b.extents, absAxis);
             // The nose is kept in part-local space, so after decoupling moves the part it is
             // turned back into a world point from the part's new pose.
             Vector3 top = part.transform.InverseTransformPoint(b.center + half * up);

@@ -190,10 +190,10 @@ namespace RFAOne
             outward.Normalize();
 
             // the nose: the bounds centre moved along the part axis by the bounds' extent on that axis
-            Vector3 grow = new Vector3(Mathf.Abs(axis.x), Mathf.Abs(axis.y), Mathf.Abs(axis.z));
+            Vector3 absAxis = new Vector3(Mathf.Abs(axis.x), Mathf.Abs(axis.y), Mathf.Abs(axis.z));
             // For an axis along world up and extents (1,3,1), the nose is the bounds centre plus 3
             // along the axis.
-            Vector3 top = b.center + axis * Vector3.Dot(b.extents, grow);
+            Vector3 top = b.center + axis * Vector3.Dot(b.extents, absAxis);
 
             // With the defaults, 0.105 of the 0.3 impulse acts at the nose and 0.195 at the centre
             // of mass. The nose share also tips the half outward.
