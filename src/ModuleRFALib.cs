@@ -234,16 +234,16 @@ namespace RFAOne
             if (timer < 0.5f) return;
             timer = 0f;
 
-            string[] ends = fairingNodes.Split(',');
+            string[] nodeIds = fairingNodes.Split(',');
             closed = true;
-            List<Part> capped = new List<Part>();
-            for (int i = 0; i < ends.Length; i++)
+            List<Part> fairingParts = new List<Part>();
+            for (int i = 0; i < nodeIds.Length; i++)
             {
-                AttachNode n = part.FindAttachNode(ends[i].Trim());
-                // A missing or empty fairing node marks the fairing open. The partial capped list
-                // is then never used.
+                AttachNode n = part.FindAttachNode(nodeIds[i].Trim());
+                // A missing or empty fairing node marks the fairing open. The partial list of fairing
+                // parts is then never used.
                 if (n == null || n.attachedPart == null) { closed = false; break; }
-                capped.Add(n.attachedPart);
+                fairingParts.Add(n.attachedPart);
             }
 
             List<Part> next = new List<Part>();
@@ -253,7 +253,7 @@ namespace RFAOne
                     Part v = vessel.parts[i];
                     // The fairing part and the parts on the fairing nodes are never shielded by
                     // it.
-                    if (v == part || capped.Contains(v)) continue;
+                    if (v == part || fairingParts.Contains(v)) continue;
                     Vector3 rel = part.transform.InverseTransformPoint(v.transform.position);
                     // A part counts as inside when its origin, in this part's local space, sits
                     // strictly between shieldBottom and shieldTop and closer than shieldRadius to
